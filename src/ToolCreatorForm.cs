@@ -121,7 +121,10 @@ namespace ToolCreator {
                 MessageFilter.Register();
 
                 // Fix for smart client : Create project in the temp folder
-                string str = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                // Only the temp file's name is used, so the empty file itself is deleted at once.
+                string tempFile = Path.GetTempFileName();
+                File.Delete(tempFile);
+                string str = Path.GetFileNameWithoutExtension(tempFile);
                 // GetTempPath ends with a separator, so a temp file named "tmp1A2B.tmp" gives a
                 // folder like "...\Temp\tmp1A2B".
                 string tempFolder = string.Format("{0}{1}", Path.GetTempPath(), str);
@@ -203,7 +206,10 @@ namespace ToolCreator {
                 MessageFilter.Register();
 
                 // Fix for smart client : Create project in the temp folder
-                string str = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                // Only the temp file's name is used, so the empty file itself is deleted at once.
+                string tempFile = Path.GetTempFileName();
+                File.Delete(tempFile);
+                string str = Path.GetFileNameWithoutExtension(tempFile);
                 string tempFolder = string.Format("{0}{1}", Path.GetTempPath(), str);
                 try {
                     DTE _applicationObject = vs;

@@ -151,7 +151,7 @@ namespace ToolCreator {
                     soln.AddFromTemplate(templateFile, tempFolder, "dummyproj", false);
 
                     // Get the Toolbox mess
-                    Window tbWin = _applicationObject.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                    Window tbWin = _applicationObject.Windows.Item(Constants.vsWindowKindToolbox);
                     ToolBox tb = (ToolBox)tbWin.Object;
                     ToolBoxTabs tabs = tb.ToolBoxTabs;
                     ToolBoxTab myTab = GetOrCreateTab(tabs);
@@ -229,7 +229,7 @@ namespace ToolCreator {
                     soln.AddFromTemplate(templateFile, tempFolder, "dummyproj", false);
 
                     // Get the Toolbox mess
-                    Window tbWin = _applicationObject.Windows.Item("{B1E99781-AB81-11D0-B683-00AA00A3EE26}");
+                    Window tbWin = _applicationObject.Windows.Item(Constants.vsWindowKindToolbox);
                     ToolBox tb = (ToolBox)tbWin.Object;
                     ToolBoxTabs tabs = tb.ToolBoxTabs;
                     ToolBoxTab myTab = GetOrCreateTab(tabs);

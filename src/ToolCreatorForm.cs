@@ -129,8 +129,7 @@ namespace ToolCreator {
                 // folder like "...\Temp\tmp1A2B".
                 string tempFolder = string.Format("{0}{1}", Path.GetTempPath(), str);
                 try {
-                    DTE _applicationObject = vs;
-                    Solution2 soln = _applicationObject.Solution as Solution2;
+                    Solution2 soln = vs.Solution as Solution2;
                     string templateFile = null;
                     try {
                         templateFile = soln.GetProjectTemplate("WindowsApplication.zip", "CSharp");
@@ -151,7 +150,7 @@ namespace ToolCreator {
                     soln.AddFromTemplate(templateFile, tempFolder, "dummyproj", false);
 
                     // Get the Toolbox mess
-                    Window tbWin = _applicationObject.Windows.Item(Constants.vsWindowKindToolbox);
+                    Window tbWin = vs.Windows.Item(Constants.vsWindowKindToolbox);
                     ToolBox tb = (ToolBox)tbWin.Object;
                     ToolBoxTabs tabs = tb.ToolBoxTabs;
                     ToolBoxTab myTab = GetOrCreateTab(tabs);
@@ -169,8 +168,8 @@ namespace ToolCreator {
                     } else if (vsVersion == 1) {
                         notify("Quitting Visual Studio 2008...");
                     }
-                    ((_Solution)(vs.Solution)).Close(false);
-                    ((_DTE)vs).Quit();
+                    vs.Solution.Close(false);
+                    vs.Quit();
                     // Runs whether the steps above succeed, fail or return early. The message
                     // filter is revoked after the last COM call on this instance.
                     Marshal.ReleaseComObject(vs);
@@ -212,8 +211,7 @@ namespace ToolCreator {
                 string str = Path.GetFileNameWithoutExtension(tempFile);
                 string tempFolder = string.Format("{0}{1}", Path.GetTempPath(), str);
                 try {
-                    DTE _applicationObject = vs;
-                    Solution2 soln = _applicationObject.Solution as Solution2;
+                    Solution2 soln = vs.Solution as Solution2;
                     string templateFile = null;
                     try {
                         templateFile = soln.GetProjectTemplate("WindowsApplication.zip", "CSharp");
@@ -229,7 +227,7 @@ namespace ToolCreator {
                     soln.AddFromTemplate(templateFile, tempFolder, "dummyproj", false);
 
                     // Get the Toolbox mess
-                    Window tbWin = _applicationObject.Windows.Item(Constants.vsWindowKindToolbox);
+                    Window tbWin = vs.Windows.Item(Constants.vsWindowKindToolbox);
                     ToolBox tb = (ToolBox)tbWin.Object;
                     ToolBoxTabs tabs = tb.ToolBoxTabs;
                     ToolBoxTab myTab = GetOrCreateTab(tabs);
@@ -247,8 +245,8 @@ namespace ToolCreator {
                     } else if (vsVersion == 1) {
                         notify("Quitting Visual Studio 2008...");
                     }
-                    ((_Solution)(vs.Solution)).Close(false);
-                    ((_DTE)vs).Quit();
+                    vs.Solution.Close(false);
+                    vs.Quit();
                     Marshal.ReleaseComObject(vs);
 
                     // Revoke the registration of our filter

@@ -91,7 +91,7 @@ namespace ToolCreator {
         /// <summary>
         /// Indexed by the vsVersion argument: 0 is Visual Studio 2005 and 1 is Visual Studio 2008.
         /// </summary>
-        string[] VSPRogID = new string[] { 
+        string[] VSProgID = new string[] { 
             "VisualStudio.DTE.8.0" ,
              "VisualStudio.DTE.9.0" 
         };
@@ -101,7 +101,7 @@ namespace ToolCreator {
         /// tab does not exist, it is first created and then deleted.
         /// </summary>
         private void ExecuteUninstall(int vsVersion) {
-            Type vsType = Type.GetTypeFromProgID(VSPRogID[vsVersion], false);
+            Type vsType = Type.GetTypeFromProgID(VSProgID[vsVersion], false);
 
             if (vsType != null) {
                 if (vsVersion == 0) {
@@ -185,7 +185,7 @@ namespace ToolCreator {
         /// every type in types.
         /// </summary>
         private void ExecuteInstall(int vsVersion) {
-            Type vsType = Type.GetTypeFromProgID(VSPRogID[vsVersion], false);
+            Type vsType = Type.GetTypeFromProgID(VSProgID[vsVersion], false);
 
             if (vsType != null) {
                 if (vsVersion == 0) {
@@ -273,12 +273,12 @@ namespace ToolCreator {
         }
 
         private bool VisualStudio2005Exist(){
-            Type vsType = Type.GetTypeFromProgID(VSPRogID[0], false);
+            Type vsType = Type.GetTypeFromProgID(VSProgID[0], false);
             return (vsType != null);
         }
 
         private bool VisualStudio2008Exist() {
-            Type vsType = Type.GetTypeFromProgID(VSPRogID[1], false);
+            Type vsType = Type.GetTypeFromProgID(VSProgID[1], false);
             return (vsType != null);
         }
 

@@ -19,7 +19,7 @@ namespace ToolCreator {
         private const string tabName = "SmartLayouts";
         private PictureBox pictureBox1;
         private Label notifyLabel;
-        private System.Threading.Thread t;
+        private System.Threading.Thread worker;
         private System.Windows.Forms.Label label1;
         private SmartComponents.SmartLayout.SHLayoutControl shLayoutControl1;
         private SmartComponents.SmartLayout.SVLayoutControl svLayoutControl1;
@@ -347,19 +347,19 @@ namespace ToolCreator {
             } else if (arg == "-uninstall") {
                 label1.Text = "Removing Toolbox icons...";
             }
-            t = new System.Threading.Thread(new ThreadStart(run));
+            worker = new System.Threading.Thread(new ThreadStart(run));
             // Fix for smart client : Cannot create project in non-STA thread
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
+            worker.SetApartmentState(ApartmentState.STA);
+            worker.Start();
         }
 
         /// <summary>
-        /// Fires every 20 ms on the UI thread. It reads t, so start must have been called before
-        /// the first tick.
+        /// Fires every 20 ms on the UI thread. It reads worker, so start must have been called
+        /// before the first tick.
         /// </summary>
         private void timer_Tick(object sender, EventArgs e) {
             notifyLabel.Text = notifyText;
-            if (t.ThreadState == System.Threading.ThreadState.Stopped) {
+            if (worker.ThreadState == System.Threading.ThreadState.Stopped) {
                 this.Close();
             }
         }
